@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using System.Diagnostics;
@@ -653,6 +654,55 @@ namespace kontroller_vc2008
             return ret != 0;
         }
 
+        /// <summary>
+        /// Looks for the controller among the present HID interfaces: the first whose device path
+        /// names vendor id 04D8 and product id 003F is opened. While nothing is found, or CreateFile
+        /// fails, pl_hid_handle stays null and the next call looks again.
+        /// The result is marshalled as a single byte, 1 for true and 0 for false.
+        /// </summary>
+        [return: MarshalAs(UnmanagedType.U1)]
+        private unsafe bool OpenHidDevice()
+        {
+            if (pl_hid_opened)
+                return true;
+
+            // The HID class interface GUID; the flags are DIGCF_PRESENT | DIGCF_DEVICEINTERFACE.
+            Guid hid_guid = new Guid("4D1E55B2-F16F-11CF-88CB-001111000030");
+            void* dev_info = Module1.SetupDiGetClassDevs(ref hid_guid, null, null, 0x02 | 0x10);
+            Module1.SP_DEVICE_INTERFACE_DATA iface = new Module1.SP_DEVICE_INTERFACE_DATA();
+            iface.cbSize = (uint)Marshal.SizeOf(iface);
+
+            // SP_DEVICE_INTERFACE_DETAIL_DATA: a DWORD cbSize, then the device path as a TCHAR string.
+            byte* detail = stackalloc byte[1024];
+            string path = null;
+            for (uint index = 0; path == null && Module1.SetupDiEnumDeviceInterfaces(dev_info, null, ref hid_guid, index, ref iface); index++)
+            {
+                *(uint*)detail = (uint)(IntPtr.Size == 8 ? 8 : 4 + Marshal.SystemDefaultCharSize);
+                if (Module1.SetupDiGetDeviceInterfaceDetail(dev_info, ref iface, detail, 1024, null, null))
+                {
+                    string found = Marshal.PtrToStringAuto((IntPtr)(detail + 4));
+                    if (found.ToLowerInvariant().Contains("vid_04d8&pid_003f"))
+                        path = found;
+                }
+            }
+            Module1.SetupDiDestroyDeviceInfoList(dev_info);
+
+            if (path != null)
+            {
+                // GENERIC_READ | GENERIC_WRITE, FILE_SHARE_READ | FILE_SHARE_WRITE, OPEN_EXISTING.
+                void* handle = Module1.CreateFile(path, 0x80000000 | 0x40000000, 0x01 | 0x02, null, 3, 0, null);
+
+                // INVALID_HANDLE_VALUE (-1) is never kept.
+                if (handle != (void*)-1)
+                {
+                    pl_hid_handle = handle;
+                    pl_hid_opened = true;
+                }
+            }
+
+            return pl_hid_opened;
+        }
+
         private void device_find_timer_Tick(object sender, EventArgs e)
         {
             // Runs every 500 ms, so the device is looked for again on each tick. The voltage
@@ -661,6 +711,113 @@ namespace kontroller_vc2008
             OpenHidDevice();
             akb_volt_textBox.Text = akb_vol_str;
             uout_volt_textBox.Text = uout_vol_str;
+        }
+
+        /// <summary>
+        /// Reads the controller every 50 ms. Each report is 65 bytes: byte 0 is the report id (0),
+        /// byte 1 the command. The answer to the read request (0x01) holds the firmware version [2],
+        /// the state [3], the AKB [4..5] and U_OUT [6..7] voltages and the settings block [8..31].
+        /// Numbers are little-endian, times whole seconds, voltages tenths of a volt.
+        /// </summary>
+        private unsafe void form_update_timer_Tick(object sender, EventArgs e)
+        {
+            byte[] report = new byte[65];
+            uint count;
+
+            report[1] = 0x01;
+            if (pl_hid_opened && !(Module1.WriteFile(pl_hid_handle, report, 65, out count, null)
+                                   && Module1.ReadFile(pl_hid_handle, report, 65, out count, null)))
+            {
+                // The device is gone; device_find_timer looks for it again.
+                CloseHidDevice();
+            }
+
+            on_pictureBox.Visible = pl_hid_opened;
+            off_pictureBox.Visible = !pl_hid_opened;
+            if (!pl_hid_opened)
+                return;
+
+            // Each new connection is checked once: CloseHidDevice sets the flag again. It is cleared
+            // before the message, since the timers go on ticking under it.
+            if (check_firm_vers)
+            {
+                firmware_ver = report[2];
+                check_firm_vers = false;
+                if (firmware_ver != 4)
+                    MessageBox.Show("Версия прошивки контроллера " + firmware_ver + " не поддерживается, программа рассчитана на версию 4.");
+            }
+
+            pic_state_textBox.Text = report[3].ToString();
+            akb_vol_str = VoltsText(report, 4, CultureInfo.InvariantCulture) + " В";
+            uout_vol_str = VoltsText(report, 6, CultureInfo.InvariantCulture) + " В";
+
+            acc_on_ro_textBox.Text = BitConverter.ToUInt16(report, 8).ToString();
+            vkl_pc_textBox.Text = BitConverter.ToUInt16(report, 10).ToString();
+            r_out_delay_textBox.Text = BitConverter.ToUInt16(report, 12).ToString();
+            os_load_time_textBox.Text = BitConverter.ToUInt16(report, 14).ToString();
+            akb_off_textBox.Text = BitConverter.ToUInt16(report, 16).ToString();
+            acc_off_ro_textBox.Text = BitConverter.ToUInt32(report, 18).ToString();
+            os_shutdown_time_textBox.Text = BitConverter.ToUInt16(report, 22).ToString();
+            akb_min_textBox.Text = VoltsText(report, 24, CultureInfo.CurrentCulture);
+            check_psu_on_textBox.Text = report[26] != 0 ? "Вкл" : "Выкл";
+            vkl_akb_min_textBox.Text = VoltsText(report, 27, CultureInfo.CurrentCulture);
+            sleep_mode_textBox.Text = report[29] != 0 ? "Вкл" : "Выкл";
+        }
+
+        /// <summary>
+        /// Tenths of a volt at report[index] as volts with one decimal: the voltage boxes show
+        /// "12.6 В", the settings show the current culture's separator, as the "00.0" masks do.
+        /// </summary>
+        private static string VoltsText(byte[] report, int index, IFormatProvider culture)
+        {
+            return (BitConverter.ToUInt16(report, index) / 10.0).ToString("0.0", culture);
+        }
+
+        /// <summary>
+        /// Sends the write request (0x02) with the settings block, laid out as the read answer has it.
+        /// </summary>
+        private unsafe void zapis_button_Click(object sender, EventArgs e)
+        {
+            byte[] report = new byte[65];
+            uint count;
+
+            if (!pl_hid_opened)
+            {
+                MessageBox.Show("Устройство не подключено.");
+                return;
+            }
+
+            // The masked inputs, their labels and their offsets in the report; acc_off alone takes four bytes.
+            MaskedTextBox[] inputs = { acc_on_maskedTextBox, vkl_pc_maskedTextBox, r_out_delay_maskedTextBox,
+                os_load_time_maskedTextBox, akb_off_maskedTextBox, acc_off_maskedTextBox,
+                os_shutdown_time_maskedTextBox, akb_min_maskedTextBox, vkl_akb_min_maskedTextBox };
+            Label[] captions = { label1, label6, label13, label3, label7, label2, label4, label5, label12 };
+            int[] offsets = { 8, 10, 12, 14, 16, 18, 22, 24, 27 };
+
+            for (int i = 0; i < inputs.Length; i++)
+            {
+                if (inputs[i].MaskedTextProvider.AssignedEditPositionCount == 0)
+                {
+                    MessageBox.Show("Не задано значение " + captions[i].Text.TrimEnd(' ', ':') + ".");
+                    return;
+                }
+
+                // A "00.0" mask holds volts, sent as tenths; its '.' is the current culture's separator.
+                decimal value = decimal.Parse(inputs[i].Text.Replace(" ", ""));
+                if (inputs[i].Mask == "00.0")
+                    value *= 10;
+                Array.Copy(BitConverter.GetBytes((uint)value), 0, report, offsets[i], offsets[i] == 18 ? 4 : 2);
+            }
+
+            report[1] = 0x02;
+            report[26] = (byte)(check_psu_on_checkBox.Checked ? 1 : 0);
+            report[29] = (byte)(sleep_mode_checkBox.Checked ? 1 : 0);
+            report[30] = (byte)(routOff_checkBox.Checked ? 1 : 0);
+            report[31] = (byte)routOff_numericUpDown.Value;
+
+            // The device sends no answer; the next read shows what it stored.
+            if (!Module1.WriteFile(pl_hid_handle, report, 65, out count, null))
+                CloseHidDevice();
         }
 
         private void vkl_pc_maskedTextBox_MaskInputRejected(object sender, MaskInputRejectedEventArgs e)
