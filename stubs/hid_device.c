@@ -87,13 +87,11 @@ static int write_request(const char *name, const unsigned char *report)
     FILE *file = fopen(name, "r");
     if (file == NULL)
         return 0;
-    while (fgets(line, sizeof line, file) != NULL)
-        if (field_index(line) < FIRST_SETTING && used + strlen(line) + 1 < sizeof kept) {
-            strcpy(kept + used, line);
-            used += strlen(line);
-            if (kept[used - 1] != '\n')
-                kept[used++] = '\n', kept[used] = '\0';
-        }
+    while (fgets(line, sizeof line, file) != NULL) {
+        line[strcspn(line, "\n")] = '\0';
+        if (field_index(line) < FIRST_SETTING && used + strlen(line) + 2 < sizeof kept)
+            used += (size_t)sprintf(kept + used, "%s\n", line);
+    }
     fclose(file);
     if ((file = fopen(name, "w")) == NULL)
         return 0;
