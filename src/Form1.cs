@@ -75,7 +75,7 @@ namespace kontroller_vc2008
         public unsafe Form1()
         {
             // A null handle means no device is open, and CloseHidDevice relies on that.
-            pl_hid_handle = (void*)0;
+            pl_hid_handle = null;
             pl_hid_opened = false;
 
             check_firm_vers = true;
@@ -628,14 +628,8 @@ namespace kontroller_vc2008
             this.PerformLayout();
         }
 
-        /// <summary>
-        /// The result is marshalled as a single byte, 1 for true and 0 for false.
-        /// </summary>
-        [return: MarshalAs(UnmanagedType.U1)]
         private unsafe bool CloseHidDevice()
         {
-            byte ret = 0;
-
             // Both flags go back to the values the constructor sets, even when no handle was held.
             pl_hid_opened = false;
             check_firm_vers = true;
@@ -649,18 +643,14 @@ namespace kontroller_vc2008
             }
 
             // The result is always true, whether or not a handle was closed.
-            ret = 1;
-
-            return ret != 0;
+            return true;
         }
 
         /// <summary>
         /// Looks for the controller among the present HID interfaces: the first whose device path
         /// names vendor id 04D8 and product id 003F is opened. While nothing is found, or CreateFile
         /// fails, pl_hid_handle stays null and the next call looks again.
-        /// The result is marshalled as a single byte, 1 for true and 0 for false.
         /// </summary>
-        [return: MarshalAs(UnmanagedType.U1)]
         private unsafe bool OpenHidDevice()
         {
             if (pl_hid_opened)
